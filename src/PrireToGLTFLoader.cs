@@ -245,10 +245,12 @@ namespace NormeVan
             if (Application.isPlaying)
             {
                 res = await base.Load(gltfUrl, downloadProvider, deferAgent, materialGenerator, logger); ;
+                if (res) OnFinishLoad?.Invoke();
                 return res;
             }
 
             res = await base.Load(gltfUrl, downloadProvider, deferAgent, materialGenerator, logger);
+            if (res) OnFinishLoad?.Invoke();
 
             return res;
         }
@@ -299,6 +301,7 @@ namespace NormeVan
             }
 
             iDownloadProvider = downloadProvider;
+            if (success) OnFinishLoad?.Invoke();
             return success;
         }
 
