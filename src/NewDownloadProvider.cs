@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks;
 using GLTFast.Loading;
@@ -48,14 +49,13 @@ namespace NormeVan
             public bool Success { get; }
             public string Error { get; }
             public byte[] Data { get; }
-            public string Text { get; }
+            public string Text => Encoding.UTF8.GetString(Data);
 
             public Download(UnityWebRequest request)
             {
                 Success = request.result == UnityWebRequest.Result.Success;
                 Error = request.error;
                 Data = request.downloadHandler.data;
-                Text = request.downloadHandler.text;
             }
         }
     }
