@@ -61,6 +61,8 @@ namespace NormeVan
             catch (Exception e)
             {
                 Debug.Log("Exception " + e);
+                this.www?.Dispose();
+                this.www = null;
                 return false;
             }
         }
@@ -103,6 +105,7 @@ namespace NormeVan
                     if (www.result != UnityWebRequest.Result.Success)
                     {
                         bundlePath = this.bundleURL;
+                        this.www.Dispose();
                         this.www = UnityWebRequest.Get(bundlePath + ".manifest?r=" + UnityEngine.Random.value * 9999999);
                         await www.SendWebRequest().WithCancellation(token);
                         if (www.result != UnityWebRequest.Result.Success)
@@ -146,6 +149,7 @@ namespace NormeVan
                         noHash = false;
                     }
 
+                    this.www.Dispose();
                     if (noHash)
                     {
                         bundlePath = bundlePath + "?r=" + UnityEngine.Random.value * 9999999;
@@ -268,6 +272,9 @@ namespace NormeVan
                 try
                 {
                     success = await LoadAsync(CacheFile, downloadProvider, deferAgent, materialGenerator, logger, token);
+                }
+                catch (OperationCanceledException oce)
+                {
                 }
                 catch (Exception e)
                 {
