@@ -90,7 +90,7 @@ namespace NormeVan
             }
 
             {
-                bool noHash = true;
+                bool hasHash = true;
                 if (Application.platform != RuntimePlatform.WebGLPlayer)
                 {
                     await UniTask.WaitUntil(() => Caching.ready);
@@ -146,11 +146,11 @@ namespace NormeVan
                     }
                     else
                     {
-                        noHash = false;
+                        hasHash = false;
                     }
 
                     this.www.Dispose();
-                    if (noHash)
+                    if (hasHash)
                     {
                         bundlePath = bundlePath + "?r=" + UnityEngine.Random.value * 9999999;
                         this.www = UnityWebRequestAssetBundle.GetAssetBundle(bundlePath, hash128, 0);
