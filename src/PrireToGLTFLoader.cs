@@ -248,7 +248,7 @@ namespace NormeVan
 
             if (Application.isPlaying)
             {
-                res = await base.Load(gltfUrl, downloadProvider, deferAgent, materialGenerator, logger); ;
+                res = await base.Load(gltfUrl, downloadProvider, deferAgent, materialGenerator, logger);
                 if (res) OnFinishLoad?.Invoke();
                 return res;
             }
@@ -323,9 +323,8 @@ namespace NormeVan
 
             SaveAndClearGltfCache(directoryFolder, downloadProvider);
         }
-        string SaveAndClearGltfCache(string DirectoryFolder, NewDownloadProvider downloadProvider)
+        string SaveAndClearGltfCache(string directoryFolder, NewDownloadProvider downloadProvider)
         {
-            string directoryFolder = DirectoryFolder;
             if (!Directory.Exists(directoryFolder))
                 Directory.CreateDirectory(directoryFolder);
 
@@ -335,8 +334,8 @@ namespace NormeVan
             {
                 if (kv.Key.Contains(".gltf") || kv.Key.Contains(".glb"))
                 {
-                    string writeDir = Path.Combine(directoryFolder, kv.Key);
-                    if (!IsInsideFolder(directoryFolder, writeDir))
+                    string writeGltfFile = Path.Combine(directoryFolder, kv.Key);
+                    if (!IsInsideFolder(directoryFolder, writeGltfFile))
                     {
                         Debug.LogError("Cache path outside of cache folder: " + kv.Key);
                         continue;
@@ -413,8 +412,7 @@ namespace NormeVan
                                 File.WriteAllBytes(writeBufferFile, datas[Path.GetFileName(writeBufferFile)]);
                         }
                     }
-                    string result = root.ToString();
-                    File.WriteAllText(writeDir, result);
+                    File.WriteAllText(writeGltfFile, root.ToString());
                 }
             }
             downloadProvider.Datas.Clear();
@@ -438,29 +436,29 @@ namespace NormeVan
         }
         protected string GetCacheFile(string url)
         {
-            string member = Application.persistentDataPath;
+            string cacheFolder = Application.persistentDataPath;
 
-            member = Path.Combine(member, "AnchorCaches");
-            if (!Directory.Exists(member))
-                Directory.CreateDirectory(member);
+            cacheFolder = Path.Combine(cacheFolder, "AnchorCaches");
+            if (!Directory.Exists(cacheFolder))
+                Directory.CreateDirectory(cacheFolder);
 
             string[] hostSplits = url.Split(Defines.hostDomain, StringSplitOptions.None);
             if (hostSplits.Length != 2)
             {
                 Debug.Log("Something wrong with the storage!!!");
-                return member;
+                return cacheFolder;
             }
             string[] paths = hostSplits[1].Split("/", StringSplitOptions.None);
 
             for (int i = 0; i < paths.Length - 1; i++)
             {
-                member = Path.Combine(member, paths[i]);
-                if (!Directory.Exists(member))
-                    Directory.CreateDirectory(member);
+                cacheFolder = Path.Combine(cacheFolder, paths[i]);
+                if (!Directory.Exists(cacheFolder))
+                    Directory.CreateDirectory(cacheFolder);
             }
 
             string onlyFileName = Path.GetFileName(url);
-            return Path.Combine(member, onlyFileName);
+            return Path.Combine(cacheFolder, onlyFileName);
         }
 
         public float getDownloadProgress()
